@@ -50,8 +50,8 @@ public sealed class SNavGeolocatorSource : INavPositionSource, IDisposable
         var p = c.Point.Position;
         // A negative or non-finite speed or heading becomes null, so consumers see "unknown"
         // rather than a sentinel value.
-        double? speed = c.Speed is double s && s >= 0 && double.IsFinite(s) ? s : null;
-        double? heading = c.Heading is double h && h >= 0 && double.IsFinite(h) ? h : null;
+        double? speed = c.Speed is double s && s >= 0 && !double.IsInfinity(s) ? s : null;
+        double? heading = c.Heading is double h && h >= 0 && !double.IsInfinity(h) ? h : null;
         var fix = new NavFix(new LngLat(p.Longitude, p.Latitude), c.Timestamp.ToUnixTimeMilliseconds(), speed, heading, c.Accuracy);
         Post(() => Fix?.Invoke(this, fix));
     }
