@@ -34,3 +34,14 @@ internal static class Drive
         try { a(); } finally { CultureInfo.CurrentUICulture = was; }
     }
 }
+
+/// <summary>What the stand-in voices say (their "speech: " lines) while it stands.</summary>
+internal sealed class Said : IDisposable
+{
+    private readonly TextWriter was = Console.Out;
+    private readonly StringWriter into = new();
+
+    public Said() => Console.SetOut(TextWriter.Synchronized(into));
+    public string[] Lines => into.ToString().Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToArray();
+    public void Dispose() => Console.SetOut(was);
+}
