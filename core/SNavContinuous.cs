@@ -75,7 +75,8 @@ public sealed class SNavContinuous : IDisposable
         }
         else Approach = null;
         if (ApproachTitle is { } a && said.Add("approach:" + Approach!.Stop.Id)) Speaker?.Say(a);
-        if (ArrivalTitle is { } t && said.Add("arrival:" + awaiting[0].Id)) Speaker?.Say(t);
+        // Once a place: every stop awaiting with it counts as told.
+        if (ArrivalTitle is { } t && awaiting.Count(s => said.Add("arrival:" + s.Id)) > 0) Speaker?.Say(t);
         Raise();
     }
 
