@@ -45,3 +45,17 @@ internal sealed class Said : IDisposable
     public string[] Lines => into.ToString().Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToArray();
     public void Dispose() => Console.SetOut(was);
 }
+
+internal static class Ui
+{
+    /// <summary>Pumps the window messages until the condition holds, for at most 10 s.</summary>
+    public static void Until(Func<bool> done)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < end; Thread.Sleep(15)) System.Windows.Forms.Application.DoEvents();
+        Assert.True(done());
+    }
+
+    public static void Click(Dratarel.SMap.WinForms.SMapView map, int x, int y) =>
+        typeof(System.Windows.Forms.Control).GetMethod("OnMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(map, [new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, x, y, 0)]);
+}
