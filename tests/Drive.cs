@@ -49,10 +49,10 @@ internal sealed class Said : IDisposable
 internal static class Ui
 {
     /// <summary>Pumps the window messages until the condition holds, for at most 10 s.</summary>
-    public static void Until(Func<bool> done)
+    public static void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
     {
         for (var end = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < end; Thread.Sleep(15)) System.Windows.Forms.Application.DoEvents();
-        Assert.True(done());
+        Assert.True(done(), "line " + line);
     }
 
     public static void Click(Dratarel.SMap.WinForms.SMapView map, int x, int y) =>
