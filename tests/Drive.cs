@@ -48,6 +48,25 @@ internal sealed class Said : IDisposable
 
 internal static class Ui
 {
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = [];
+
+    static Ui() => new Thread(() => { foreach (var a in Work.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
+
+    /// <summary>Runs WinForms work on one thread, as an app has: Mono's synchronization context posts
+    /// to the thread that first made a control.</summary>
+    public static void Run(Action a)
+    {
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
+        {
+            try { a(); } catch (Exception e) { error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e); }
+            done.Set();
+        });
+        done.Wait();
+        error?.Throw();
+    }
+
     /// <summary>Pumps the window messages until the condition holds, for at most 10 s.</summary>
     public static void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
     {

@@ -8,12 +8,12 @@ namespace Dratarel.SNav.Tests;
 public class MapTests
 {
     [Fact]
-    public async Task BindingDrawsTheDriveAndATapOnAnotherRouteChoosesIt()
+    public void BindingDrawsTheDriveAndATapOnAnotherRouteChoosesIt() => Ui.Run(() =>
     {
         using var map = new SMapView(new SMapOptions()) { Size = new Size(400, 400) };
         var c = new NavController(Main(Flat1), Alternative(Flat1));
         var binding = new SNavMapBinding(new SNavSMapMap(map), c);
-        await binding.AttachAsync();
+        binding.AttachAsync().Wait();
         c.Update(Fix(0, 100));
         Assert.Equal(["snav-alternatives", "snav-route", "snav-stops"], map.Layers());
         Assert.NotNull(map.Marker("snav-position"));
@@ -26,10 +26,10 @@ public class MapTests
         binding.Dispose();
         Assert.Empty(map.Layers());
         Assert.Null(map.Marker("snav-position"));
-    }
+    });
 
     [Fact]
-    public void CorridorIsDownloadedAndUsedUnlessOverTheQuota()
+    public void CorridorIsDownloadedAndUsedUnlessOverTheQuota() => Ui.Run(() =>
     {
         using var map = new SMapView(new SMapOptions { Language = "en" });
         var c = new NavController(Main(), Alternative());
@@ -51,5 +51,5 @@ public class MapTests
         Thread.Sleep(100);
         Assert.Empty(other.Offline.ListAsync().Result);
         Assert.False(far.OfflineMap);
-    }
+    });
 }

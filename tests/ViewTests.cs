@@ -24,17 +24,16 @@ public class ViewTests
         ((Button)within.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Prepend(c)).First(c => c is Button && c.Text == text)).PerformClick();
 
     [Fact]
-    public void ViewDrivesTheTrackThroughItsStopsToTheEnd()
+    public void ViewDrivesTheTrackThroughItsStopsToTheEnd() => Ui.Run(() =>
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var depot = new NavStop("s3", At(1000, 1000), "Depot");
         Environment.SetEnvironmentVariable("GEOLOCATOR_TRACK", Track("snav-drive.csv",
-            Stay(0, 650, 60).Concat(Stay(100, 1000, 20)).Concat(Stay(500, 1000, 40)).Concat(Stay(1000, 1000, 10)).Concat(Stay(1000, 1200, 60))));
+            Stay(0, 650, 15).Concat(Stay(100, 1000, 15)).Concat(Stay(500, 1000, 40)).Concat(Stay(1000, 1000, 10)).Concat(Stay(1000, 1200, 60))));
         Environment.SetEnvironmentVariable("SENSORS_TRACK", Track("snav-sensors.csv", Enumerable.Repeat("0,0,-10,0,0,-1", 200)));
         var c = new NavController(Main(Flat1, Flat2, depot), Alternative());
         using var form = new Form { Width = 800, Height = 900 };
         int exits = 0;
-        // Fixes queue up while the window first shows: the first stage outlasts that.
         var view = new SNavView(c, new SNavGeolocatorSource { ReportIntervalMs = 100 }, new SMapOptions()) { Dock = DockStyle.Fill, OnExit = () => exits++, OfflineCorridor = true };
         form.Controls.Add(view);
         form.Show();
@@ -68,5 +67,5 @@ public class ViewTests
         view.OfflineCorridor = false;
         Assert.Null(view.Map.OfflineRegionInUse);
         Assert.False(c.OfflineMap);
-    }
+    });
 }
