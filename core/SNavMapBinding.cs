@@ -26,7 +26,7 @@ public sealed class SNavMapBinding : IDisposable
         drawn = Key();
         map.AddLines(AlternativesLayer, Alternatives(), new SNavLineStyle("#94a3b8", 6) { Opacity = 0.8, ZIndex = 1 });
         map.OnTap(AlternativesLayer, p => { if (p["index"] is JsonNode i) c.Choose(i.GetValue<int>()); });
-        map.AddLines(RouteLayer, Lines(c.Route is null ? [] : [(c.Route, null)]), new SNavLineStyle("#2563eb", 8) { ZIndex = 2 });
+        map.AddLines(RouteLayer, Active(), new SNavLineStyle("#2563eb", 8) { ZIndex = 2 });
         map.AddPoints(StopsLayer, Stops(), new SNavPointStyle(Pending, 8) { ZIndex = 3, ColorProperty = "color" });
         await map.SetMaxFpsAsync(30);
         c.Changed += OnChanged;
@@ -39,7 +39,7 @@ public sealed class SNavMapBinding : IDisposable
         {
             drawn = key;
             map.SetData(AlternativesLayer, Alternatives());
-            map.SetData(RouteLayer, Lines(c.Route is null ? [] : [(c.Route, null)]));
+            map.SetData(RouteLayer, Active());
             map.SetData(StopsLayer, Stops());
         }
         await ShowPositionAsync();
@@ -57,6 +57,8 @@ public sealed class SNavMapBinding : IDisposable
         if (!await map.RunLocationAsync(script) && attached)
             map.SetMarker(new SNavMarker(PositionMarker, at, "▲") { Color = "#ffffff", Background = "#2563eb", Bold = true, CornerRadius = 12, ZIndex = 10 }, null);
     }
+
+    private JsonObject Active() => Lines(c.Route is null ? [] : [(c.Route, null)]);
 
     private JsonObject Alternatives() =>
         Lines(c.Routes.Select((r, i) => (r, (int?)i)).Where(a => a.Item2 != c.RouteIndex).ToList());

@@ -46,8 +46,13 @@ public class ViewTests
         Assert.Equal(["3 min · 2.0 km"], Shown(view.AlternativeButtons));
         Ui.Until(() => view.OfflineTag.Visible);
         Ui.Until(() => c.Heading > 3);
+        var voice = new List<bool>();
+        view.VoiceChanged += (_, on) => voice.Add(on);
         view.VoiceToggle.PerformClick();
         Assert.Equal((false, "Unmute"), (view.Voice, view.VoiceToggle.Text));
+        view.VoiceToggle.PerformClick();
+        Assert.Equal([false, true], voice);
+        Assert.Same(view.Speaker, view.Continuous.Speaker);
 
         Ui.Until(() => view.ApproachCard.Visible);
         Assert.Contains("Approaching Flat 1", Shown(view.ApproachCard));
