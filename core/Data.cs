@@ -9,7 +9,9 @@ public sealed record NavRoute(IReadOnlyList<LngLat> Points, double Seconds)
     public IReadOnlyList<NavManeuver> Maneuvers { get; init; } = [];
     public IReadOnlyList<NavStop> Stops { get; init; } = [];
     public IReadOnlyList<NavLimit> Limits { get; init; } = [];
-    public double Length { get; } = NavGeo.Length(Points);
+    /// <summary>Metres along the route at each point.</summary>
+    internal double[] At { get; } = NavGeo.Cumulative(Points);
+    public double Length => At.Length == 0 ? 0 : At[At.Length - 1];
 }
 
 public sealed record NavManeuver(int Point, string Text)
@@ -80,11 +82,11 @@ internal static class NavGeo
         return (Math.Atan2(x, y) * 180 / Math.PI + 360) % 360;
     }
 
-    public static double Length(IReadOnlyList<LngLat> points)
+    public static double[] Cumulative(IReadOnlyList<LngLat> points)
     {
-        double sum = 0;
-        for (int i = 1; i < points.Count; i++) sum += Distance(points[i - 1], points[i]);
-        return sum;
+        var at = new double[points.Count];
+        for (int i = 1; i < at.Length; i++) at[i] = at[i - 1] + Distance(points[i - 1], points[i]);
+        return at;
     }
 
     /// <summary>The point of segment a–b nearest to p, its fraction along the segment, and its distance from p.</summary>

@@ -111,7 +111,7 @@ public sealed class NavController
         Offer = null;
         for (int i = 0; OffRoute && Offer is null && i < Routes.Count; i++)
             if (i != RouteIndex && !kept.Contains(i) && Along(Routes[i], Fix!.At).Distance <= OffRouteMetres) Offer = i;
-        var at = Cumulative(route);
+        var at = route.At;
         Next = route.Maneuvers.Where(m => at[m.Point] >= along).OrderBy(m => m.Point).FirstOrDefault();
         NextDistance = Next is null ? null : at[Next.Point] - along;
         SpeedLimit = route.Limits.Where(l => at[l.Point] <= along).OrderBy(l => l.Point).LastOrDefault()?.Kmh;
@@ -119,17 +119,10 @@ public sealed class NavController
         else if (Fix is not null) Ended |= NavGeo.Distance(Fix.At, route.Points[route.Points.Count - 1]) <= EndMetres;
     }
 
-    private static double[] Cumulative(NavRoute route)
-    {
-        var at = new double[route.Points.Count];
-        for (int i = 1; i < at.Length; i++) at[i] = at[i - 1] + NavGeo.Distance(route.Points[i - 1], route.Points[i]);
-        return at;
-    }
-
     /// <summary>The position projected onto the route's nearest segment: metres along it, the point, and the distance off it.</summary>
     private static (double Along, LngLat? Snapped, double Distance) Along(NavRoute route, LngLat p)
     {
-        var at = Cumulative(route);
+        var at = route.At;
         (double Along, LngLat? Snapped, double Distance) best = (0, route.Points.Count > 0 ? route.Points[0] : null, route.Points.Count > 0 ? NavGeo.Distance(p, route.Points[0]) : double.MaxValue);
         for (int i = 1; i < route.Points.Count; i++)
         {
