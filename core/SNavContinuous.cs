@@ -62,13 +62,13 @@ public sealed class SNavContinuous : IDisposable
             double From(NavStop s) => NavGeo.Distance(at, s.At);
             // Driven away from unresolved: asked about one at a time.
             foreach (var s in awaiting.Where(s => From(s) > StayMetres).ToList()) { awaiting.Remove(s); left.Add(s); }
-            bool Held(NavStop s) => awaiting.Any(a => a.Id == s.Id) || left.Any(l => l.Id == s.Id);
-            foreach (var s in pending.Where(s => From(s) <= ArriveMetres && !awaiting.Any(a => a.Id == s.Id)))
+            bool Awaits(NavStop s) => awaiting.Any(a => a.Id == s.Id);
+            foreach (var s in pending.Where(s => From(s) <= ArriveMetres && !Awaits(s)))
             {
                 left.RemoveAll(l => l.Id == s.Id);
                 awaiting.Add(s);
             }
-            var next = pending.FirstOrDefault(s => !Held(s));
+            var next = pending.FirstOrDefault(s => !Awaits(s) && !left.Any(l => l.Id == s.Id));
             var approach = next is not null && From(next) <= ApproachMetres ? new SNavApproach(next, From(next)) : null;
             if (approach?.Stop.Id != Approach?.Stop.Id) ApproachCollapsed = false;
             Approach = approach;

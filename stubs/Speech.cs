@@ -125,14 +125,13 @@ namespace System.Speech.Synthesis
     public sealed class SpeechSynthesizer : IDisposable
     {
         private static readonly VoiceInfo Only = new("stub-sapi-en-US", "Stand-in SAPI voice", new CultureInfo("en-US"));
-        private VoiceInfo? voice;
 
         public int Volume { get; set; } = 100;
         public event EventHandler<SpeakCompletedEventArgs>? SpeakCompleted;
 
         public ReadOnlyCollection<InstalledVoice> GetInstalledVoices() => new([new InstalledVoice(Only)]);
         public void SetOutputToDefaultAudioDevice() { }
-        public void SelectVoice(string name) => voice = name == Only.Name ? Only : throw new ArgumentException($"no voice {name}");
+        public void SelectVoice(string name) { if (name != Only.Name) throw new ArgumentException($"no voice {name}"); }
 
         public Prompt SpeakAsync(string text)
         {
