@@ -59,7 +59,7 @@ public sealed class SNavWindowsSpeech : INavSpeechOutput, IDisposable
         // If the id is no longer installed, the previously selected voice stays in use.
         var info = SpeechSynthesizer.AllVoices.FirstOrDefault(v => v.Id == voice.Id);
         if (info is not null) winrt.Voice = info;
-        var stream = await winrt.SynthesizeTextToStreamAsync(text).AsTask(cancel);
+        using var stream = await winrt.SynthesizeTextToStreamAsync(text).AsTask(cancel);
         var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         void OnEnded(MediaPlayer p, object o) => ended.TrySetResult();
         void OnFailed(MediaPlayer p, MediaPlayerFailedEventArgs e) => ended.TrySetException(new InvalidOperationException(e.ErrorMessage));
@@ -70,7 +70,8 @@ public sealed class SNavWindowsSpeech : INavSpeechOutput, IDisposable
         try
         {
             player.Volume = Volume;
-            player.Source = MediaSource.CreateFromStream(stream, stream.ContentType);
+            using var source = MediaSource.CreateFromStream(stream, stream.ContentType);
+            player.Source = source;
             player.Play();
             // If the token is already cancelled, the callback runs at once, pausing playback and
             // cancelling the wait.
@@ -97,18 +98,21 @@ public sealed class SNavWindowsSpeech : INavSpeechOutput, IDisposable
         // The engine completes on its own thread; the awaiting caller is the app's loop —
         // RunContinuationsAsynchronously keeps the completion off the engine's thread.
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var prompt = sapi.SpeakAsync(text);
+        System.Speech.Synthesis.Prompt? prompt = null;
         void OnDone(object? s, System.Speech.Synthesis.SpeakCompletedEventArgs e)
         {
-            // The synthesizer is shared, so completions of other prompts are ignored here.
-            if (!ReferenceEquals(e.Prompt, prompt)) return;
+            // The synthesizer is shared, so completions of other prompts are ignored here. The lock
+            // holds a completion back until the prompt below is known.
+            lock (done) if (!ReferenceEquals(e.Prompt, prompt)) return;
             if (e.Cancelled) done.TrySetCanceled();
             else if (e.Error is not null) done.TrySetException(e.Error);
             else done.TrySetResult();
         }
+        // Attached before SpeakAsync so a short prompt's completion is not missed.
         sapi.SpeakCompleted += OnDone;
         try
         {
+            lock (done) prompt = sapi.SpeakAsync(text);
             using var _ = cancel.Register(() => sapi.SpeakAsyncCancel(prompt));
             await done.Task;
         }

@@ -30,10 +30,11 @@ namespace Windows.Media.SpeechSynthesis
         public string Language { get; } = language;
     }
 
-    public sealed class SpeechSynthesisStream(string text)
+    public sealed class SpeechSynthesisStream(string text) : IDisposable
     {
         internal string Text { get; } = text;
         public string ContentType => "audio/wav";
+        public void Dispose() { }
     }
 
     public sealed class SpeechSynthesizer : IDisposable
@@ -55,10 +56,11 @@ namespace Windows.Media.Core
 {
     using Windows.Media.SpeechSynthesis;
 
-    public sealed class MediaSource
+    public sealed class MediaSource : IDisposable
     {
         internal SpeechSynthesisStream Stream { get; private set; } = null!;
         public static MediaSource CreateFromStream(SpeechSynthesisStream stream, string contentType) => new() { Stream = stream };
+        public void Dispose() { }
     }
 }
 
