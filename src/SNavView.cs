@@ -71,6 +71,7 @@ public class SNavView : UserControl
     private int? dragFrom;
     private bool sheetShown;
     private bool attached;
+    private readonly int uiThread = Environment.CurrentManagedThreadId;   // the thread that made the view
     private readonly Label bannerOffline = new Label { Dock = DockStyle.Right, AutoSize = true, BackColor = OfflineColor, ForeColor = Color.White, Padding = new Padding(8, 3, 8, 3), Visible = false };
     private readonly SNavArrow returnArrow = new SNavArrow { Dock = DockStyle.Left, ForeColor = Color.White, Visible = false };
     private readonly Label exitLabel = new Label { Dock = DockStyle.Left, AutoSize = true, BackColor = ExitColor, ForeColor = Color.White, Padding = new Padding(6, 2, 6, 2), Visible = false };
@@ -451,6 +452,8 @@ public class SNavView : UserControl
         if (key != drawnArrival)
         {
             drawnArrival = key;
+            // The built-in lines are disposed; a host's elements are kept for reuse.
+            foreach (var line in sheetBody.Controls.Cast<Control>().Where(x => !arrivalElements.ContainsValue(x)).ToList()) line.Dispose();
             sheetBody.Controls.Clear();
             // Host elements of stops no longer awaited are dropped, so a stop awaited again later
             // gets a fresh one.
@@ -537,8 +540,9 @@ public class SNavView : UserControl
     {
         if (IsDisposed || Disposing) return;
         // On the UI thread the action runs inline; from another thread it is posted, and dropped
-        // if no handle exists yet.
-        if (!InvokeRequired) a();
+        // if no handle exists yet. Without a handle InvokeRequired is false on every thread, so
+        // the thread is checked then.
+        if (!InvokeRequired && (IsHandleCreated || Environment.CurrentManagedThreadId == uiThread)) a();
         else if (IsHandleCreated) BeginInvoke(a);
     }
 
