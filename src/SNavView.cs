@@ -550,11 +550,9 @@ public class SNavView : UserControl
     {
         var g = Guidance;
         SNavTexts t = g.Texts;
-        // This local shadows the banner panel field, which is reached as this.banner below.
-        string banner = g.Banner;
         SuspendLayout();
-        this.banner.Visible = g.ShowBanner;
-        bannerText.Text = banner;
+        banner.Visible = g.ShowBanner;
+        bannerText.Text = g.Banner;
         bannerOffline.Text = g.OfflineText ?? "";
         bannerOffline.Visible = g.OfflineText != null;
         returnArrow.Visible = g.ReturnArrowDeg != null;
