@@ -425,15 +425,15 @@ public class SNavView : UserControl
         prompt.Visible = c.ShowPrompt;
         // The prompt is keyed by the prompted stop, so its text and choices are rebuilt only when
         // that stop changes, not on every redraw.
-        string? left = c.ShowPrompt ? c.Left.Stop.Id : null;
-        if (left != drawnLeft)
+        string? leftId = c.ShowPrompt ? c.Left.Stop.Id : null;
+        if (leftId != drawnLeft)
         {
-            drawnLeft = left;
+            drawnLeft = leftId;
             // The children are copied first because disposing a control removes it from the
             // collection being walked.
             foreach (var b in new List<Control>(promptChoices.Controls.Cast<Control>())) b.Dispose();
             promptChoices.Controls.Clear();
-            if (left != null)
+            if (leftId != null)
             {
                 promptText.Text = c.PromptText ?? "";
                 foreach (var choice in c.Choices)
