@@ -363,8 +363,7 @@ public class SNavView : UserControl
         // A hidden sheet keeps its size; it is sized when it shows.
         if (!sheet.Visible) return;
         // The handle's height is what a folded sheet keeps.
-        int rest = handle.Height;
-        sheet.Height = (int)Math.Round(ArrivalSheet.HeightFor(SheetRoom, rest));
+        sheet.Height = (int)Math.Round(ArrivalSheet.HeightFor(SheetRoom, handle.Height));
         sheetBody.Visible = !ArrivalSheet.Folded;
         sheetToggle.Text = ArrivalSheet.Folded ? Continuous.Texts.Expand : Continuous.Texts.Collapse;
         // A folded sheet always shows the button, so it can be unfolded even when not foldable.
@@ -614,10 +613,10 @@ public class SNavView : UserControl
         }
         var line = new Label { Text = rc.RunEndedText, Dock = DockStyle.Fill, AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         line.Font = new Font(Font.FontFamily, 12, FontStyle.Bold);
-        var x = new Button { Text = rc.ExitLabel, AccessibleName = rc.ExitLabel, AutoSize = true, Dock = DockStyle.Right };
-        x.Click += (_, _) => RunControls.Exit();
+        var exit = new Button { Text = rc.ExitLabel, AccessibleName = rc.ExitLabel, AutoSize = true, Dock = DockStyle.Right };
+        exit.Click += (_, _) => RunControls.Exit();
         ended.Controls.Add(line);
-        ended.Controls.Add(x);
+        ended.Controls.Add(exit);
     }
 
     private void DrawLanes(IReadOnlyList<NavLane>? lanes)
