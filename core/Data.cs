@@ -65,7 +65,7 @@ public interface INavSpeechOutput
 // Local flat-earth maths: metres east (x) and north (y) around the first point.
 internal static class NavGeo
 {
-    private const double MetresPerDegree = 111_320;
+    internal const double MetresPerDegree = 111_320;
 
     private static (double X, double Y) Offset(LngLat from, LngLat to) =>
         ((to.Lng - from.Lng) * MetresPerDegree * Math.Cos(from.Lat * Math.PI / 180), (to.Lat - from.Lat) * MetresPerDegree);

@@ -5,7 +5,7 @@ public sealed class SNavOfflineCorridor : IDisposable
 {
     internal const string Prefix = "snav-corridor-";
     private const int MaxZoom = 14, PointsPerBox = 8;
-    private const double PadMetres = 1000, MetresPerDegree = 111_320;
+    private const double PadMetres = 1000;
     private readonly NavController c;
     private readonly ISNavOfflineRegions regions;
     private CancellationTokenSource? cancel;
@@ -54,7 +54,7 @@ public sealed class SNavOfflineCorridor : IDisposable
         for (int i = 0; i < points.Count - 1 || i == 0 && points.Count == 1; i += PointsPerBox)
         {
             var part = points.Skip(i).Take(PointsPerBox + 1).ToList();
-            double lat = PadMetres / MetresPerDegree, lng = lat / Math.Cos(part[0].Lat * Math.PI / 180);
+            double lat = PadMetres / NavGeo.MetresPerDegree, lng = lat / Math.Cos(part[0].Lat * Math.PI / 180);
             boxes.Add(new SNavBox(part.Min(p => p.Lng) - lng, part.Min(p => p.Lat) - lat, part.Max(p => p.Lng) + lng, part.Max(p => p.Lat) + lat));
         }
         return boxes;
